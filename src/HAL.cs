@@ -320,7 +320,8 @@ namespace EARfit5.HardwareAbstractionLayer
             HardwareStatusResult status = HardwareStatusResult.Success;
 
             // The update runs in three steps: start, send, terminate. TerminateUpgrade runs
-            // whenever the start succeeded, and is told whether sending worked.
+            // whenever the start succeeded, and is told whether sending worked. A send that
+            // failed or was cancelled returns its own status.
             status = _hardware.StartFirmwareUpdate();
             if (status == HardwareStatusResult.Success)
             {
@@ -332,12 +333,17 @@ namespace EARfit5.HardwareAbstractionLayer
                     success = true;
                 }
 
+                var sendStatus = status;
                 status = _hardware.TerminateUpgrade(success);
                 if (status == HardwareStatusResult.CommandTimeout)
                 {
                     // A timeout here counts as success because the device does not answer
                     // TERMINATE. Any other terminate status is returned as is.
                     status = HardwareStatusResult.Success;  // Device doesn't respond to TERMINATE Command
+                }
+                if (!success)
+                {
+                    status = sendStatus;
                 }
 
                 // Restore data settings...
@@ -654,7 +660,7 @@ namespace EARfit5.HardwareAbstractionLayer
                 throw new InvalidOperationException("Hardware has not been setup -- ReadMemory");
             }
 
-            return _hardware.ReadMemory(location, ref data);
+            return _hardware.ReadMemory(location, out data);
         }
 
         public HardwareStatusResult ReadMemory(AudioSequence sequence)

@@ -62,6 +62,48 @@ namespace EARfit5.HardwareAbstractionLayer
     }
 
     /// <summary>
+    /// The kind of unit HAL drives. Unknown is zero, so it is what an unset field holds.
+    /// </summary>
+    public enum EARFitHardwareType : int
+    {
+        Unknown = 0,
+        EARfit5,
+        Simulator
+    }
+
+    /// <summary>
+    /// The outcome of a command. Success is zero, as the code tests (int) result == 0.
+    /// </summary>
+    public enum HardwareStatusResult : int
+    {
+        Success = 0,
+        UnknownError,
+        NoDriverFound,
+        FailedToOpenDriver,
+        FailedToSendCommand,
+        CommandTimeout,
+        CommandUnknown,
+        NotReady,
+        InvalidParameter,
+        InvalidResponse,
+        InvalidResponseLength,
+        UserCancelled,
+        OneWireFail,
+        OneWireChecksumFail,
+        SensitivityFail,
+        RecordStartCodeFail,
+        RecordTypeFail,
+        RecordChecksumFail,
+        RecordTimeout,
+        ImageError,
+        FlashEraseError,
+        InvalidSensitivity,
+        InvalidSerialNumber,
+        InvalidCalibrationDate,
+        InvalidFitTestCount
+    }
+
+    /// <summary>
     /// Disabled is zero, so it is the value an uninitialised field of this type holds.
     /// </summary>
     public enum MicrophoneMeasureSensitivityCommand : int
