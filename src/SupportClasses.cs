@@ -8,15 +8,15 @@ namespace EARfit5.HardwareAbstractionLayer
     public static class EARfitHardwareUtils
     {
         /// <summary>
-        /// Returns true only for a non-null object whose volume is below 49 or above 128. HAL maps
-        /// a false result to InvalidParameter.
+        /// Returns true only for a non-null object whose volume lies in 49..128, both ends
+        /// included. HAL maps a false result to InvalidParameter.
         /// </summary>
         public static bool ValidateAudioParameters(AudioParameters parameters)
         {
             var result = false;
             if (parameters != null)
             {
-                if ((parameters.VolumeSpeaker < 49) || (parameters.VolumeSpeaker > 128))
+                if ((parameters.VolumeSpeaker >= 49) && (parameters.VolumeSpeaker <= 128))
                 {
                     result = true;
                 }

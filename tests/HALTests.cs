@@ -158,6 +158,22 @@ namespace EARfit5.HardwareAbstractionLayer.Tests
         }
 
         [Fact]
+        public void AudioParametersOutsideTheVolumeRangeAreNotSent()
+        {
+            var hal = ConnectedHal();
+            foreach (byte volume in new byte[] { 49, 128, 100 })
+            {
+                Assert.Equal(HardwareStatusResult.Success, hal.SetAudioParameters(new AudioParameters { VolumeSpeaker = volume }));
+            }
+            Assert.Equal(HardwareStatusResult.InvalidParameter, hal.SetAudioParameters(new AudioParameters { VolumeSpeaker = 48 }));
+            Assert.Equal(HardwareStatusResult.InvalidParameter, hal.SetAudioParameters(new AudioParameters { VolumeSpeaker = 129 }));
+            Assert.Equal(HardwareStatusResult.InvalidParameter, hal.SetAudioParameters(null));
+            var read = new AudioParameters();
+            Assert.Equal(HardwareStatusResult.Success, hal.GetAudioParameters(read));
+            Assert.Equal(100, read.VolumeSpeaker);
+        }
+
+        [Fact]
         public void EveryCalibrationUploadReachesTheUnit()
         {
             var hal = ConnectedHal();
