@@ -20,14 +20,13 @@ namespace EARfit5.HardwareAbstractionLayer
         }
 
         /// <summary>
-        /// The loop runs i from start up to length, not up to start + length. The bytes are
-        /// enqueued as one batch under a single lock.
+        /// The bytes are enqueued as one batch under a single lock.
         /// </summary>
         public void Put(byte[] data, int start, int length)
         {
             lock (_locker)
             {
-                for (int i = start; i < length; i++)
+                for (int i = start; i < start + length; i++)
                 {
                     _buffer.Enqueue(data[i]);
                 }
