@@ -1,5 +1,4 @@
 using System;
-using EARfit5.HardwareAbstractionLayer;
 using Xunit;
 
 namespace EARfit5.HardwareAbstractionLayer.Tests

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using EARfit5.HardwareAbstractionLayer;
 using Xunit;
 
 // The stand-in is one unit per process, so no two tests may drive it at once.
