@@ -1595,65 +1595,64 @@ namespace EARfit5.HardwareAbstractionLayer
                 }
             }
 
-            // The twelve RMS values are read whatever the earlier outcome was, and each read
-            // overwrites result. Only the last one, B_RIGHT_RMS_SPLY_C, decides whether the PFH3
-            // and COH arrays below are read. A failed RMS read leaves its property unchanged.
-            result = ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLX_Z, out buffer);
+            // Like the arrays, each RMS value is read only while every read before it succeeded,
+            // so the first failure is the status returned.
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLX_Z, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.L_RMS_SPLX_Z = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLY_Z, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLY_Z, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.L_RMS_SPLY_Z = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLX_Z, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLX_Z, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.R_RMS_SPLX_Z = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLY_Z, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLY_Z, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.R_RMS_SPLY_Z = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLX_A, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLX_A, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.L_RMS_SPLX_A = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLY_A, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLY_A, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.L_RMS_SPLY_A = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLX_A, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLX_A, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.R_RMS_SPLX_A = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLY_A, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLY_A, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.R_RMS_SPLY_A = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLX_C, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLX_C, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.L_RMS_SPLX_C = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLY_C, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_LEFT_RMS_SPLY_C, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.L_RMS_SPLY_C = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLX_C, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLX_C, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.R_RMS_SPLX_C = ConvertBufferToSingle(buffer, floatBuffer, 0);
             }
-            result = ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLY_C, out buffer);
+            result = (result == HardwareStatusResult.Success) ? ReadMemory(ReadMemLocation.B_RIGHT_RMS_SPLY_C, out buffer) : result;
             if (result == HardwareStatusResult.Success)
             {
                 sequence.R_RMS_SPLY_C = ConvertBufferToSingle(buffer, floatBuffer, 0);

@@ -719,11 +719,12 @@ namespace EARfit5.HardwareAbstractionLayer
 
             if( _hardware != null)
             {
-                // A rebuilt device must pass identity and pointer setup, or it is dropped. The
-                // return value then reports not connected.
+                // A rebuilt device must pass identity and pointer setup, or it is closed and
+                // dropped. The return value then reports not connected.
                 HardwareStatusResult status = SetupHardwareData();
                 if (status != HardwareStatusResult.Success)
                 {
+                    _hardware.Dispose();
                     _hardware = null;
                 }
 

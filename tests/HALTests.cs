@@ -214,6 +214,18 @@ namespace EARfit5.HardwareAbstractionLayer.Tests
             Assert.Equal(HardwareStatusResult.Success, hal.Sequence(again));
             Assert.NotEqual(run.L_RMS_SPLX_Z, again.L_RMS_SPLX_Z);
             Assert.Equal(HardwareStatusResult.InvalidParameter, hal.RunSequence(new AudioSequence { NbSteps = 0 }));
+
+            // A 2048-word reply overflows the receive frame, so the first read times out.
+            hal.NumberOfNonOctaveBandSamples = 2048;
+            hal.ReceivePacketSize = 2048;
+            try
+            {
+                Assert.Equal(HardwareStatusResult.CommandTimeout, hal.ReadMemory(new AudioSequence { L_LPSM1 = new float[2048] }));
+            }
+            finally
+            {
+                hal.NumberOfNonOctaveBandSamples = 1024;
+            }
         }
 
         [Fact]
