@@ -257,13 +257,13 @@ namespace EARfit5.HardwareAbstractionLayer
 
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 _memoryPointer = new BufferPointer();
                 byte[] ret = null;
                 result = GetResponse(cmd, CommandTimeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     UpdateBufferPointers(ret);
                 }
@@ -280,11 +280,11 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 result = GetResponse(cmd, CommandTimeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     PopulateAudioParameters(ret, parameters);
                 }
@@ -300,7 +300,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 result = GetResponse(cmd, CommandTimeout, out ret);
             }
@@ -315,7 +315,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 result = GetResponse(cmd, CommandTimeout, out ret);
             }
@@ -330,7 +330,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 result = GetResponse(cmd, CommandTimeout, out ret);
             }
@@ -349,7 +349,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 result = GetResponse(cmd, CommandTimeout, out ret);
             }
@@ -365,7 +365,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(command, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 result = GetResponse(command, CommandTimeout, out ret);
             }
@@ -390,11 +390,11 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 result = GetResponse(cmd, CommandTimeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     result = ProcessSequenceData(ref sequence);
                 }
@@ -468,10 +468,10 @@ namespace EARfit5.HardwareAbstractionLayer
 
                 result = SendBuffer(cmd, cmdBuff);
                 byte[] ret = null;
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     result = GetResponse(cmd, ReadMemoryTimeout, out ret);
-                    if ((int) result != 0)
+                    if (result != HardwareStatusResult.Success)
                     {
                         break;
                     }
@@ -602,12 +602,12 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 int currentPos = 0;
                 result = GetResponse(cmd, CommandTimeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     if (currentPos < ret.Length)
                     {
@@ -673,13 +673,13 @@ namespace EARfit5.HardwareAbstractionLayer
                     result = SendBuffer(cmd, toSend);
                     // Progress counts the chunk as sent even when the write failed.
                     reportedSoFar += (toSend.Length*ratio);
-                    if ((int) result == 0)
+                    if (result == HardwareStatusResult.Success)
                     {
                         // wait for a response
                         byte[] ret = null;
                         result = GetResponse(cmd, CommandTimeout, out ret);
                         int recordStatus = 0;
-                        if ((int) result == 0)
+                        if (result == HardwareStatusResult.Success)
                         {
                             if (ret.Length >= 2)
                             {
@@ -699,7 +699,7 @@ namespace EARfit5.HardwareAbstractionLayer
                     {
                         return HardwareStatusResult.UserCancelled;
                     }
-                    if ((int) result != 0)
+                    if (result != HardwareStatusResult.Success)
                     {
                         areMoreRecords = false;
                         break;
@@ -724,12 +724,12 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 int currentPos = 0;
                 result = GetResponse(cmd, timeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     if (ret.Length >= 2)
                     {
@@ -758,11 +758,11 @@ namespace EARfit5.HardwareAbstractionLayer
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
 
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 int currentPos = 0;
                 result = GetResponse(cmd, timeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     if (ret.Length >= 2)
                     {
@@ -788,11 +788,11 @@ namespace EARfit5.HardwareAbstractionLayer
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
 
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 int currentPos = 0;
                 result = GetResponse(cmd, timeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     if (ret.Length >= 2)
                     {
@@ -819,7 +819,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 result = GetResponse(cmd, CommandTimeout, out ret);
@@ -843,7 +843,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 result = GetResponse(cmd, ResetCommandTimeout, out ret);
@@ -869,13 +869,13 @@ namespace EARfit5.HardwareAbstractionLayer
 
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 byte[] ret = null;
                 int readTimeout = (SEQUENCE_TIME_PER_STEP*numberOfSteps) + ONE_WIRE_OVERHEAD;
                 result = GetResponse(cmd, readTimeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     int currentPos = 0;
                     // The reply is a 16-bit status, optionally followed by a float. The
@@ -920,7 +920,7 @@ namespace EARfit5.HardwareAbstractionLayer
                 Command cmd = Command.CMD_MICROPHONE_INFO;
                 byte[] cmdBuff = ConvertToIntegerBytes((int) currentCommand);
                 HardwareStatusResult commandResult = SendBuffer(cmd, cmdBuff);
-                if ((int) commandResult != 0)
+                if (commandResult != HardwareStatusResult.Success)
                 {
                     result = commandResult;
                     break;
@@ -929,7 +929,7 @@ namespace EARfit5.HardwareAbstractionLayer
                 // wait for a response
                 byte[] ret = null;
                 commandResult = GetResponse(cmd, CommandTimeout, out ret);
-                if ((int) commandResult != 0)
+                if (commandResult != HardwareStatusResult.Success)
                 {
                     result = commandResult;
                     break;
@@ -1062,7 +1062,7 @@ namespace EARfit5.HardwareAbstractionLayer
                                 // infoCommands has a case, though.
                                 continue;
                         }
-                        if ((int) commandResult != 0)
+                        if (commandResult != HardwareStatusResult.Success)
                         {
                             result = commandResult;
                             Trace.WriteLine(string.Format("Error reading microphone info.  Result = {0}", commandResult));
@@ -1071,7 +1071,7 @@ namespace EARfit5.HardwareAbstractionLayer
                     }
                     else
                     {
-                        if ((int) result == 0)
+                        if (result == HardwareStatusResult.Success)
                         {
                             result = ConvertErrorCodeToHardwareStatus(status);
                         }
@@ -1142,7 +1142,7 @@ namespace EARfit5.HardwareAbstractionLayer
 
             // send command
             HardwareStatusResult result = SendBuffer(command, cmdBuff);
-            if ((int) result != 0)
+            if (result != HardwareStatusResult.Success)
             {
                 return result;
             }
@@ -1150,7 +1150,7 @@ namespace EARfit5.HardwareAbstractionLayer
             // wait for a response
             byte[] ret = null;
             result = GetResponse(command, CommandTimeout, out ret);
-            if ((int) result != 0)
+            if (result != HardwareStatusResult.Success)
             {
                 return result;
             }
@@ -1178,11 +1178,11 @@ namespace EARfit5.HardwareAbstractionLayer
             // send command
             HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
-            if ((int) result == 0)
+            if (result == HardwareStatusResult.Success)
             {
                 // wait for a response
                 result = GetResponse(cmd, CommandTimeout, out ret);
-                if ((int) result == 0)
+                if (result == HardwareStatusResult.Success)
                 {
                     // read and parse the data
                     store.PopulateData(ret);

@@ -72,7 +72,7 @@ namespace EARfit5.HardwareAbstractionLayer
     }
 
     /// <summary>
-    /// The outcome of a command. Success is zero, as the code tests (int) result == 0.
+    /// The outcome of a command. Success is zero.
     /// </summary>
     public enum HardwareStatusResult : int
     {
