@@ -166,7 +166,7 @@ namespace EARfit5.HardwareAbstractionLayer
             _callback = callback;
             _earfitDeviceType = EARFitHardwareType.Unknown;
             SendPacketSize = 256;
-            ReceivePacketSize = (ushort) (1024/DataSize);
+            ReceivePacketSize = 1024/DataSize;
         }
 
         /// <summary>
@@ -643,7 +643,7 @@ namespace EARfit5.HardwareAbstractionLayer
             double reportedSoFar = 0;
             // Progress runs from 0 to 100 by bytes sent. For example, a 5000-byte image adds 0.02
             // for each byte.
-            double ratio = 100.0/(double) bufferToSend.Length;
+            double ratio = 100.0/bufferToSend.Length;
 
             if (!SendClientDownloadProgress(callback, reportedSoFar))
             {
@@ -1036,8 +1036,8 @@ namespace EARfit5.HardwareAbstractionLayer
                                 else if (rightCalTicks < EARfitHardwareConstants.MinStoredFitTestCount)
                                 {
                                     microphoneInfo.RightCalibrationDate = new DateTime(rightCalTicks).ToLocalTime();
-                                    // -1 marks a real date with no stored fit-test count.
-                                    microphoneInfo.RightFitTestCount = -1;
+                                    // InvalidFitTestCount marks a real date with no stored fit-test count.
+                                    microphoneInfo.RightFitTestCount = EARfitHardwareConstants.InvalidFitTestCount;
                                 }
                                 else if (rightCalTicks >= EARfitHardwareConstants.MinStoredFitTestCount &&
                                          rightCalTicks < EARfitHardwareConstants.MaxStoredFitTestCount)

@@ -374,7 +374,7 @@ namespace EARfit5.HardwareAbstractionLayer
                 microphoneInfo.RightReferenceSensitivity = 13f;
                 microphoneInfo.LeftCalibrationDate = DateTime.Now.AddMonths(-1);
                 microphoneInfo.RightCalibrationDate = EARfitHardwareConstants.MinSqlDate;
-                microphoneInfo.RightFitTestCount = -1;
+                microphoneInfo.RightFitTestCount = EARfitHardwareConstants.InvalidFitTestCount;
                 microphoneInfo.FitTestCountOffset = EARfitHardwareConstants.FitTestCountOffset;
                 return HardwareStatusResult.Success;
             }

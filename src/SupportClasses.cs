@@ -74,7 +74,7 @@ namespace EARfit5.HardwareAbstractionLayer
         /// A fit test count of -1 marks an invalid count. The simulator reports its right count
         /// this way.
         /// </summary>
-        public const int InvalidFitTestCount = (int)-1;
+        public const int InvalidFitTestCount = -1;
 
         public const int MaxFitTestCount = 1000000; // The max fit test count is 1,000,000
 
