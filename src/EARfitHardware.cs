@@ -295,10 +295,10 @@ namespace EARfit5.HardwareAbstractionLayer
         internal HardwareStatusResult SetAudioParameters(AudioParameters parameters)
         {
             Command cmd = Command.CMD_SET_AUDIOPARAM;
-            byte[] cmmdBuff = BuildSetAudioParametersBuffer(parameters);
+            byte[] cmdBuff = BuildSetAudioParametersBuffer(parameters);
 
             // send command
-            HardwareStatusResult result = SendBuffer(cmd, cmmdBuff);
+            HardwareStatusResult result = SendBuffer(cmd, cmdBuff);
             byte[] ret = null;
             if (result == HardwareStatusResult.Success)
             {
@@ -487,7 +487,6 @@ namespace EARfit5.HardwareAbstractionLayer
                     // ArgumentException.
                     if ((preambleSize + SizeofUInt16 + dataLength * DataSize) > ret.Length)
                     {
-                        DateTime time = DateTime.Now;
                         Console.WriteLine("Fooey");
                     }
                     Buffer.BlockCopy(ret, preambleSize + SizeofUInt16, data, destOffset*DataSize, dataLength*DataSize);
@@ -1456,8 +1455,6 @@ namespace EARfit5.HardwareAbstractionLayer
 
         protected HardwareStatusResult ReadExponentialResults(AudioSequence sequence)
         {
-            byte[] buffer = new byte[MaxPacketLength];
-
             HardwareStatusResult result = HardwareStatusResult.Success;
 
             return result;
@@ -1810,7 +1807,6 @@ namespace EARfit5.HardwareAbstractionLayer
             HardwareStatusResult result = ReadMemory(ReadMemLocation.B_BUFFRDY, out buffer);
             if (result == HardwareStatusResult.Success)
             {
-                result = HardwareStatusResult.Success;
                 int bufPos = 0;
                 if (ConvertData(buffer, ref bufPos) != 0)
                 {
@@ -2070,7 +2066,6 @@ namespace EARfit5.HardwareAbstractionLayer
                 // above therefore happens once more before the method returns.
                 if (bPacketCompleted)
                 {
-                    // packetCompleted
                     break;
                 }
                 int numberOfBytes;
@@ -2095,7 +2090,6 @@ namespace EARfit5.HardwareAbstractionLayer
                         }
                         _parserState = ProtocolParserState.PCPST_HEADER2;
                         Array.Clear(_receiveBuffer, 0, MaxPacketLength);
-                        // case PCPST_HEADER1
                         continue;
                     }
                     case ProtocolParserState.PCPST_HEADER2:
@@ -2104,7 +2098,6 @@ namespace EARfit5.HardwareAbstractionLayer
                         {
                             _parserState = ProtocolParserState.PCPST_DATA;
                             _packetLength = 0;
-                            // case PCPST_HEADER2
                             continue;
                         }
                         // 0x55 not followed by 0x7E is not a frame start, so the hunt for 0x55
@@ -2127,7 +2120,6 @@ namespace EARfit5.HardwareAbstractionLayer
                         // dropped, and the search for a new header begins.
                         if (_packetLength < MaxPacketLength)
                         {
-                            // case PCPST_DATA
                             continue;
                         }
                         _parserState = ProtocolParserState.PCPST_HEADER1;
@@ -2144,11 +2136,9 @@ namespace EARfit5.HardwareAbstractionLayer
                             if (ExtractDataBuffer(buffer))
                             {
                                 bPacketCompleted = true;
-                                // case PCPST_CLOSURE2
                                 continue;
                             }
                             _parserState = ProtocolParserState.PCPST_HEADER1;
-                            // case PCPST_CLOSURE2
                             continue;
                         }
 
@@ -2158,7 +2148,6 @@ namespace EARfit5.HardwareAbstractionLayer
                         {
                             _parserState = ProtocolParserState.PCPST_DATA;
                             _packetLength = 0;
-                            // case PCPST_CLOSURE2
                             continue;
                         }
                         // Any other byte after 0x55 is the stuffing byte. It is kept here and
@@ -2168,7 +2157,6 @@ namespace EARfit5.HardwareAbstractionLayer
                         _packetLength++;
                         if (_packetLength < MaxPacketLength)
                         {
-                            // case PCPST_CLOSURE2
                             continue;
                         }
                         _parserState = ProtocolParserState.PCPST_HEADER1;

@@ -365,9 +365,8 @@ namespace EARfit5.HardwareAbstractionLayer
             {
                 // Simulator data: the left date is a month ago, the right date is the minimum SQL
                 // date, and the right fit test count is -1.
-                var type = true;
-                microphoneInfo.LeftSerialNumber = "Sim_L" + (type ? "8" : "9");
-                microphoneInfo.RightSerialNumber = "Sim_R" + (type ? "8" : "9");
+                microphoneInfo.LeftSerialNumber = "Sim_L8";
+                microphoneInfo.RightSerialNumber = "Sim_R8";
                 microphoneInfo.LeftMeasurementSensitivity = 13f;
                 microphoneInfo.LeftReferenceSensitivity = 13f;
                 microphoneInfo.RightMeasurementSensitivity = 13f;
