@@ -2200,7 +2200,6 @@ namespace EARfit5.HardwareAbstractionLayer
         {
             HardwareStatusResult result = HardwareStatusResult.Success;
 
-            int pollingCounter = 0;
             int iterations = (int) sequence.NbSteps;
             int sleepInterval = 250;
             if (!PollReadyAtEachSample)
@@ -2224,7 +2223,6 @@ namespace EARfit5.HardwareAbstractionLayer
                         break;
                     }
 
-                    pollingCounter++;
                     if (DateTime.Now.Ticks > ticks)
                     {
                         result = HardwareStatusResult.CommandTimeout;
@@ -2251,7 +2249,6 @@ namespace EARfit5.HardwareAbstractionLayer
                         break;
                     }
 
-                    pollingCounter++;
                     if (DateTime.Now.Ticks > ticks)
                     {
                         return HardwareStatusResult.CommandTimeout;
